@@ -106,6 +106,7 @@ namespace PingPongScratchLinkDongle
 
         private void OnAppVersionClicked(object sender, EventArgs e)
         {
+            System.Windows.Forms.Clipboard.SetText(((ToolStripItem)sender).Text);
         }
 
         internal void UpdateIconText()
@@ -585,6 +586,7 @@ namespace PingPongScratchLinkDongle
                                 Thread.Sleep(3000);
                             }
                             this.mConnectedWEBSocket = socket;                            
+                            UpdateIconText();
                         }
                         finally
                         {
@@ -597,6 +599,7 @@ namespace PingPongScratchLinkDongle
                         {
                             mStartNotification = false;
                             this.mConnectedWEBSocket = null;
+                            UpdateIconText();
                             if (mSP != null && mSP.IsOpen)
                             {
                                 mSP.Write(getShutDown(), 0, 10);
