@@ -28,7 +28,7 @@ namespace Fleck
         public void Start(Action<IWebSocketConnection> config)
         {
             _server.Log.Level = (WebSocketSharp.LogLevel)FleckLog.Level;
-            _server.AddWebSocketService<WebSocketConnection>("/", connection => config(connection));
+            _server.AddWebSocketService<WebSocketConnection>("/", config);
             try
             {
                 _server.Start();
