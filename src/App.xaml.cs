@@ -486,6 +486,10 @@ namespace PingPongScratchLinkDongle
                     mSPRecvBufferCurPos = 0;
                     return;
                 }
+                if (mSPRecvBufferCurPos + nSize > nCount)
+                {
+                    break;
+                }
 
 
                 //241221 헤더정보가 없는 SIZE가 17인경우 무시하도록함.
@@ -508,7 +512,7 @@ namespace PingPongScratchLinkDongle
                 //DATA[15] = 0x00
                 //DATA[16] = 0x00
                 //DATA[17] = 0x0D
-                if (mSPRecvBufferCurPos<nSize && mSPRecvBufferCurPos == 15 && nSize == 17 &&  mSPRecvBuffer[23]==0xca)
+                if (mSPRecvBufferCurPos<nSize && mSPRecvBufferCurPos == 15 && nSize == 17 &&  bReadWorkData[9 + mSPRecvBufferCurPos]==0xca)
                 {
                     mSPRecvBufferCurPos = 0;
                     return;
@@ -765,6 +769,7 @@ namespace PingPongScratchLinkDongle
             }
             catch
             {
+                throw;
             }
         }
         private async void SendRemoteRequest(
