@@ -221,7 +221,7 @@ namespace PingPongScratchLinkDongle
             }
             return true;
         }
-        private byte[] ChangeMultiroeInAction(byte[] bData, int nFirst, int nSecond)
+        private byte[] ChangeMultiroleInAction(byte[] bData, int nFirst, int nSecond)
         {
             bData[2] = (byte)((nFirst << 4) | (nSecond));
             return bData;
@@ -810,7 +810,7 @@ namespace PingPongScratchLinkDongle
             byte[] bData = EncodingHelpers.DecodeBuffer(parameters);
             if (isSetMultiroleInAction(bData) == true)
             {
-                bData = ChangeMultiroeInAction(bData, 0, 0);
+                bData = ChangeMultiroleInAction(bData, 0, 0);
                 if (mGroupIdx > 0)
                 {
                     bData[2] = (byte)mGroupIdx;
