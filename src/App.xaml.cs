@@ -974,7 +974,7 @@ namespace PingPongScratchLinkDongle
         {
             PrepareToClose();
             string caption = "ScratchDongle";
-            string message = string.Format("Scratch Dongle Link is already running.\nScratch Dongle Link가 이미 실행중입니다.");
+            string message = "Scratch Dongle Link is already running.\nScratch Dongle Link가 이미 실행중입니다.";
             System.Windows.Forms.MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error); Environment.Exit(1);
         }
 
