@@ -756,21 +756,14 @@ namespace PingPongScratchLinkDongle
 
             JObject parms = request["params"]?.ToObject<JObject>() ?? new JObject();
 
-            try
+            await DidReceiveCall(method, parms, async (result, error) =>
             {
-                await DidReceiveCall(method, parms, async (result, error) =>
+                if (error != null)
                 {
-                    if (error != null)
-                    {
-                        throw error;
-                    }
-                    await sendResult(result);
-                });
-            }
-            catch
-            {
-                throw;
-            }
+                    throw error;
+                }
+                await sendResult(result);
+            });
         }
         private async void SendRemoteRequest(
             string method, JObject parameters,
